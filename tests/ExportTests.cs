@@ -77,8 +77,7 @@ namespace IxdeLor.Tests
             // today but no calendar.xml, so only the calendar export fails.
             string startCrm = Path.Combine(Environment.CurrentDirectory, "start-crm");
             Directory.CreateDirectory(startCrm);
-            Records("calendarrule", new XElement("calendarrule", new XElement("createdon", Today)));
-            File.Copy(Path.Combine(folder, "calendarrule.xml"), Path.Combine(startCrm, "calendarrule.xml"), true);
+            new XElement("calendarrules", new XElement("calendarrule", new XElement("createdon", Today))).Save(Path.Combine(startCrm, "calendarrule.xml"));
             File.Delete(Path.Combine(ExecPath, "CalendarRule.xml"));
             try
             {
